@@ -631,7 +631,7 @@ namespace ADXShell
 				var list = new List<ProjectData>();
 				foreach (var foder in Directory.GetDirectories(root))
 				{
-					if (File.Exists(foder + "\\config.xml"))
+					if (File.Exists(System.IO.Path.Combine(foder, "config.xml")))
 					{
 						list.Add(new ProjectData(foder));
 					}
@@ -763,14 +763,14 @@ namespace ADXShell
 
 				if (!_autoTests)
 				{
-					var testsDir = _adxMeta.ProjectPath + @"\Tests\";
+					var testsDir = System.IO.Path.Combine(_adxMeta.ProjectPath, "Tests");
 					if (!Directory.Exists(testsDir))
 					{
 						_printer.PrintErrorLine(string.Format("No such directory `{0}`", testsDir));
 						return ExitCode.TestsDirNotFound;
 					}
 
-					var unitsDir = testsDir + @"Units\";
+					var unitsDir = System.IO.Path.Combine(testsDir, "Units");
 					if (!Directory.Exists(unitsDir))
 					{
 						_printer.PrintErrorLine(string.Format("No such directory `{0}`", unitsDir));
@@ -778,7 +778,7 @@ namespace ADXShell
 					}
 
 					// Initiate the cases
-					var casesDir = testsDir + @"Cases\";
+					var casesDir = System.IO.Path.Combine(testsDir, "Cases");
 					// The Cases folder is optional. When present, it is loaded before any unit
 					// file so the tests can use its cases.
 					if (Directory.Exists(casesDir))

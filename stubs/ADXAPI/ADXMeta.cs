@@ -82,16 +82,12 @@ namespace ADXAPI
 			XmlDocument doc;
 			if (!Cache.TryGetValue(file, out doc))
 			{
-				if (!File.Exists(file))
-				{
-					return null;
-				}
 				doc = new XmlDocument();
 				try
 				{
 					doc.Load(file);
 				}
-				catch (XmlException)
+				catch (Exception ex) when (ex is IOException || ex is XmlException)
 				{
 					return null;
 				}

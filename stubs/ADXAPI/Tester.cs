@@ -101,7 +101,7 @@ namespace ADXAPI
 				{
 					foreach (var fixture in fixtures.DefaultIfEmpty(""))
 					{
-						_tests.Add(new UnitTest(this, "Output `" + output + "` with the fixture `" + fixture + "`", "", output, fixture, false, new List<XmlElement> { assert }));
+						_tests.Add(new UnitTest(this, output + (fixture == "" ? "" : " with " + fixture), "", output, fixture, false, new List<XmlElement> { assert }));
 					}
 				}
 				return true;
