@@ -1570,7 +1570,7 @@ namespace ADXShell
 
 			/// <summary>
 			/// Copies the survey XML's recognised elements into a new fixture under
-			/// &lt;project&gt;\tests\fixtures\&lt;targetName&gt;. ".xml" is appended when the name
+			/// &lt;project&gt;\Tests\fixtures\&lt;targetName&gt;. ".xml" is appended when the name
 			/// lacks it, so "demo" becomes "demo.xml".
 			/// </summary>
 			private ExitCode ImportXML()
@@ -1585,7 +1585,7 @@ namespace ADXShell
 					return ExitCode.CannotLoadADXMeta;
 				}
 
-				var testsDir = System.IO.Path.Combine(_adxMeta.ProjectPath, "tests", "fixtures");
+				var testsDir = System.IO.Path.Combine(_adxMeta.ProjectPath, "Tests", "fixtures");
 				if (!Directory.Exists(testsDir))
 				{
 					_printer.PrintErrorLine("Could not find the path `" + testsDir + "`");

@@ -12,12 +12,16 @@ namespace ADXShell.Tests
     /// </summary>
     internal static class Shell
     {
+        static Shell()
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        }
+
         // Relative to the test binaries: the program checks that a path exists in lower case.
-        public const string Data = "../../../../data/";
+        public static readonly string Data = "../../../../data/";
 
         public static (string Output, int ExitCode) RunWithInput(string input, params string[] args)
         {
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var output = new StringWriter();
             var (oldOut, oldIn) = (Console.Out, Console.In);
             Console.SetOut(output);
