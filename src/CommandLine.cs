@@ -244,7 +244,7 @@ namespace ADXShell
 				_properties = "";
 				_themes = "";
 				_hasPropertiesArg = false;
-				_hasThemesArg = true;
+				_hasThemesArg = false;
 
 				// Strips one pair of surrounding double quotes, so "\"-output:a\"" is read as
 				// -output:a.

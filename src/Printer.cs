@@ -193,6 +193,8 @@ namespace ADXShell
         /// </summary>
         private void OpenSection(FormattingType formattingType)
         {
+            if (_isListOpened)
+                CloseList();
             if (_isSectionOpened)
                 CloseSection();
 
@@ -303,7 +305,7 @@ namespace ADXShell
         /// </summary>
         private void PrintAsDefault(PrinterMessageItem item)
         {
-            if (item.Type == MessageItemType.OpenSection)
+            if (item.Type == MessageItemType.OpenSection || item.Type == MessageItemType.OpenList || item.Type == MessageItemType.CloseList)
                 return;
             if (item.Type == MessageItemType.CloseSection)
             {

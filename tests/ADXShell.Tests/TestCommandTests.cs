@@ -21,7 +21,7 @@ namespace ADXShell.Tests
         {
             var (output, exitCode) = Run("test", "--verbose", Data + "adp");
             Assert.Equal(8, exitCode);
-            Assert.StartsWith(".F", output);
+            Assert.StartsWith(".F\nProject path: ", output.Replace("\r", ""));
             Assert.Contains("Test: Shows the current question", output);
             Assert.Contains("Test `colour`: the section `page` was expected to contain `red` but was `<html><body class=\"blue\">", output);
             Assert.Contains("2/2 tests runs, 2 assertions, 1 success, 1 failures", output);
