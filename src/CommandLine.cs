@@ -168,7 +168,7 @@ namespace ADXShell
 
 		private const string OptionOutput = "-output:";
 		private const string OptionFixture = "-fixture:";
-		private const string OptionImport = "-sourcePath:";
+		private const string OptionSourcePath = "-sourcePath:";
 		private const string OptiontargetName = "-targetName:";
 		private const string OptionCurrentQuestion = "-currentQuestion:";
 		private const string OptionEmulation = "-emulation:";
@@ -308,9 +308,9 @@ namespace ADXShell
 					{
 						_fixture = content.Substring(OptionFixture.Length);
                     }
-					else if (content.StartsWith(OptionImport, true, CultureInfo.InvariantCulture))
+					else if (content.StartsWith(OptionSourcePath, true, CultureInfo.InvariantCulture))
 					{
-						_sourcePath = content.Substring(OptionImport.Length);
+						_sourcePath = content.Substring(OptionSourcePath.Length);
 					}
 					else if (content.StartsWith(OptiontargetName, true, CultureInfo.InvariantCulture))
 					{
@@ -629,15 +629,15 @@ namespace ADXShell
 			private static List<ProjectData> GetAllProjects(string root)
 			{
 				var list = new List<ProjectData>();
-				foreach (var foder in Directory.GetDirectories(root))
+				foreach (var folder in Directory.GetDirectories(root))
 				{
-					if (File.Exists(System.IO.Path.Combine(foder, "config.xml")))
+					if (File.Exists(System.IO.Path.Combine(folder, "config.xml")))
 					{
-						list.Add(new ProjectData(foder));
+						list.Add(new ProjectData(folder));
 					}
 					else 
 					{
-						list.AddRange(GetAllProjects(foder));
+						list.AddRange(GetAllProjects(folder));
 					}
 				}
 
@@ -1675,9 +1675,9 @@ namespace ADXShell
 				XmlNode newNode = final.CreateElement(string.Empty, name, string.Empty);
 				if (node != null && node.Attributes != null)
 				{
-					foreach (XmlAttribute node2 in node.Attributes)
+					foreach (XmlAttribute attribute in node.Attributes)
 					{
-						((XmlElement)newNode).SetAttribute(node2.Name, node2.Value);
+						((XmlElement)newNode).SetAttribute(attribute.Name, attribute.Value);
 					}
 				}
 
