@@ -429,7 +429,7 @@ namespace ADXShell
                     case CommandType.ImportXML:
                         return (int)ImportXML();
                     default:
-                        return 1;
+                        return (int)ExitCode.InvalidArgs;
                 }
             }
 
