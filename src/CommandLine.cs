@@ -1550,11 +1550,11 @@ namespace ADXShell
 				XmlDeclaration xmldecl;
 				xmldecl = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
 
-				XmlNode root = doc.CreateElement(string.Empty, "fixture", string.Empty);
+				XmlElement root = doc.CreateElement(string.Empty, "fixture", string.Empty);
 
-				((XmlElement)root).SetAttribute("xmlns", _xmlns);
-				((XmlElement)root).SetAttribute("xmlns:xsi", _xsi);
-				((XmlElement)root).SetAttribute("schemaLocation", _xsi, _schemaLocation);
+				root.SetAttribute("xmlns", _xmlns);
+				root.SetAttribute("xmlns:xsi", _xsi);
+				root.SetAttribute("schemaLocation", _xsi, _schemaLocation);
 
 				doc.AppendChild(root);
 				// The declaration is inserted before the root so it is the first node of the saved
@@ -1711,24 +1711,24 @@ namespace ADXShell
 			/// </summary>
 			private void WriteAttributes(XmlDocument final)
 			{
-				var survey = final.GetElementsByTagName("Survey")[0];
+				var survey = (XmlElement)final.GetElementsByTagName("Survey")[0];
 				if (_adxMeta.ProjectType == ProjectType.ADP)
 				{
-					foreach (XmlNode question in final.GetElementsByTagName("Question"))
+					foreach (XmlElement question in final.GetElementsByTagName("Question"))
 					{
-						((XmlElement)question).SetAttribute("ADCName", "default");
+						question.SetAttribute("ADCName", "default");
 					}
 				}
 				else 
 				{
-					((XmlElement)survey).SetAttribute("ADPName", "default");
+					survey.SetAttribute("ADPName", "default");
 				}
 
 				if (!string.IsNullOrEmpty(_currentQuestion))
 				{
-					((XmlElement)survey).SetAttribute("CurrentQuestion", _currentQuestion);
+					survey.SetAttribute("CurrentQuestion", _currentQuestion);
 				}
-				((XmlElement)survey).SetAttribute("Name", "Survey");
+				survey.SetAttribute("Name", "Survey");
 			}
 		}
 	}
